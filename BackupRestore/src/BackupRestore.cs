@@ -237,7 +237,7 @@ internal static class BackupRestore
         foreach (var character in value)
         {
             if (character == '\\') { backslashes++; continue; }
-            builder.Append('\\', backslashes * 2 + (character == '"' ? 1 : -backslashes));
+            builder.Append('\\', character == '"' ? backslashes * 2 + 1 : backslashes);
             builder.Append(character);
             backslashes = 0;
         }
